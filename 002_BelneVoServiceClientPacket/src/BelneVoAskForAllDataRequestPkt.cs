@@ -10,9 +10,9 @@ namespace BelneVo.Service.Client.Packet
     {
         public BelneVoAskForAllDataRequestPkt()
             : base(PacketType.Request,
-                   CommandId.BelneVo_SERVIC_CMD_ASK_FOR_ALL_DATA,
+                   CommandId.ClientAskForAllDataRequest,
                    0,
-                   ResultCode.BELNEVO_SERVICE_CMD_RES_FAILED)
+                   ResultCode.UnknownError)
         {
         }
     }

@@ -15,9 +15,9 @@ namespace BelneVo.Service.Client.Packet{
 
         public BelneVoAskForMonitorGameRequestPkt() :
             base(PacketType.Request,
-                 CommandId.BelneVo_SERVIC_CMD_ASK_FOR_MONITOR_GAME,
+                 CommandId.ClientAskForMonitorGameRequest,
                  0,
-                 ResultCode.BELNEVO_SERVICE_CMD_RES_FAILED)
+                 ResultCode.UnknownError)
         {
             ProcessName = new List<string>();
         }

@@ -10,9 +10,9 @@ namespace BelneVo.Service.Client.Packet
     {
         public BelneVoAskForStopMonitorRequestPkt()
             : base(PacketType.Request,
-                   CommandId.BelneVo_SERVIC_CMD_ASK_FOR_STOP_MONITOR,
+                   CommandId.ClientAskForStopMonitorRequest,
                    0,
-                   ResultCode.BELNEVO_SERVICE_CMD_RES_FAILED)
+                   ResultCode.UnknownError)
         {
         }
     }

@@ -9,9 +9,9 @@ namespace BelneVo.Service.Client.Packet
     {
         public BelneVoConnectRequestPkt() :
             base(PacketType.Request,
-                 CommandId.BelneVo_SERVIC_CMD_BELNEVO_CONNECT,
+                 CommandId.ClientConnectRequest,
                  0,
-                 ResultCode.BELNEVO_SERVICE_CMD_RES_FAILED)
+                 ResultCode.UnknownError)
         { }
     }
 }

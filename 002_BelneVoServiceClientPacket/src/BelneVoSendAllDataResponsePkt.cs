@@ -11,7 +11,7 @@ namespace BelneVo.Service.Client.Packet
 
          public BelneVoSendAllDataResponsePkt() :
             this(0,
-                 ResultCode.BELNEVO_SERVICE_CMD_RES_DATA_INVALID,
+                 ResultCode.InvalidPacketData,
                  new List<BelneVoTargetData>()){}
 
         /// <summary>
@@ -20,7 +20,7 @@ namespace BelneVo.Service.Client.Packet
         public BelneVoSendAllDataResponsePkt(
             int sequence, ResultCode resultCode, List<BelneVoTargetData> listPacket):
             base(PacketType.Response,
-                 CommandId.BelneVo_SERVIC_CMD_SEND_ALL_DATA,
+                 CommandId.ServiceSendAllDataRequest,
                  sequence,
                  resultCode)
          {

@@ -426,7 +426,7 @@ namespace CYROTO.Services.EventTraceWindows
                 info = (TraceEventInfo)Marshal.PtrToStructure(pTEI, typeof(TraceEventInfo));
 
                 // only the XML file decoding source is supported
-                if (info.DecodingSource == DecodingSource.XMLFile)
+                if (info.DecodingSource == DecodingSource.DecodingSourceXMLFile)
                 {
                     eventId = info.EventDescriptor.Id;
                 }
