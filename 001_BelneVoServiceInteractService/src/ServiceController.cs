@@ -42,11 +42,11 @@ namespace BelneVo.Service.InteractService
         private object m_networkInformationLockObj;
 
 
-        public event EventHandler<MessageEventArgs> MessageReceived;
+        public event EventHandler<MessageReceivedEventArgs> MessageReceived;
         public void InvokeMessageReceived(string message)
         {
             if (MessageReceived != null)
-                MessageReceived(this, new MessageEventArgs(message));
+                MessageReceived(this, new MessageReceivedEventArgs(message));
         }
 
         #region Consruction and destruction
@@ -238,6 +238,7 @@ namespace BelneVo.Service.InteractService
             try
             {
                 this.StopService();
+                this.m_servicePipeName = serverNamedpipe;
                 this.StartService();
             }
             catch (Exception x)
@@ -387,7 +388,7 @@ namespace BelneVo.Service.InteractService
                                                                               PipeOptions.Asynchronous,
                                                                               1024,
                                                                               1024,
-                                                                              m_servicePipeSecurity);
+                                                                              Environment.OSVersion.Platform == PlatformID.Win32NT ? m_servicePipeSecurity : null);
                     lock (m_serverPipeListLockObj)
                     {
                         m_allServerPipes.Add(aServer, DateTime.Now);
