@@ -31,14 +31,14 @@ namespace BelneVo.Service.Tests
             File.Delete(m_eventsFile);
         }
 
-        private static NamedPipeClientStream Connect(string pipeName)
+        internal static NamedPipeClientStream Connect(string pipeName)
         {
             var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
             pipe.Connect(5000);
             return pipe;
         }
 
-        private static byte[] Send(NamedPipeClientStream pipe, byte[] request)
+        internal static byte[] Send(NamedPipeClientStream pipe, byte[] request)
         {
             pipe.Write(request, 0, request.Length);
             pipe.Flush();
@@ -48,7 +48,7 @@ namespace BelneVo.Service.Tests
             return buffer.Take(read.Result).ToArray();
         }
 
-        private static BelneVoSendAllDataResponsePkt AskForAllData(NamedPipeClientStream pipe)
+        internal static BelneVoSendAllDataResponsePkt AskForAllData(NamedPipeClientStream pipe)
         {
             var response = new BelneVoSendAllDataResponsePkt();
             response.Parse(Send(pipe, new BelneVoAskForAllDataRequestPkt().GetBytes()));

@@ -146,7 +146,6 @@ namespace BelneVo.Service.InteractService
             }
 
             m_mainStoppingEvent = null; 
-            m_acceptingNewConnection = null;
 
 
             lock (m_queuePipeLockObj)

@@ -1,0 +1,50 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using BelneVo.Service.Client.Packet;
+using BelneVo.Service.PacketBase;
+using Xunit;
+
+namespace BelneVo.Service.Tests
+{
+    public class ProgramTests
+    {
+        [Fact]
+        public void Host_ServesItsPipeAndStopsCleanlyOnALineWhileMonitoring()
+        {
+            string eventsFile = EventTraceHelperTests.NewEventsFile();
+            string hostPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BelneVo.Service.InteractService.exe");
+            var startInfo = new ProcessStartInfo("mono", string.Format("\"{0}\" BelneVoProgramTestPipe", hostPath))
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            using (var game = Process.Start("sleep", "30"))
+            using (var host = Process.Start(startInfo))
+            {
+                host.BeginOutputReadLine();
+                using (var pipe = ServiceControllerTests.Connect("BelneVoProgramTestPipe"))
+                {
+                    var monitor = new BelneVoAskForMonitorGameRequestPkt(new[] { "sleep.exe" });
+                    Assert.Equal(ResultCode.Success, CYROTOPacket.GetResultCode(ServiceControllerTests.Send(pipe, monitor.GetBytes())));
+                    File.AppendAllText(eventsFile, string.Format("10 {0} 1.2.3.4 80 5\n", game.Id));
+                    int records = 0;
+                    for (int i = 0; i < 100 && records == 0; i++)
+                    {
+                        Thread.Sleep(100);
+                        records = ServiceControllerTests.AskForAllData(pipe).PacketList.Count;
+                    }
+                    Assert.Equal(1, records);
+                }
+
+                host.StandardInput.WriteLine();
+                Assert.True(host.WaitForExit(10000));
+                Assert.Equal(0, host.ExitCode);
+                game.Kill();
+            }
+            File.Delete(eventsFile);
+        }
+    }
+}
