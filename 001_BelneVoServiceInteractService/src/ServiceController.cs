@@ -1123,6 +1123,8 @@ namespace BelneVo.Service.InteractService
                 if (m_eventTraceHelper.IsRunning)
                 {
                     m_eventTraceHelper.Stop();
+                    // The trace callback runs until the trace thread ends, so the helper is disposed after it.
+                    m_eventTraceThread.Join();
                 }
 
                 m_eventTraceHelper.Dispose();
