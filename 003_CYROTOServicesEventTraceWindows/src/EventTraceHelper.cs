@@ -450,6 +450,9 @@ namespace CYROTO.Services.EventTraceWindows
                         return;
                     }
 
+                    // The background scan adds to the same lists and dictionaries: wait until it is done.
+                    m_waitForUpdateProcess.WaitOne();
+
                     // Ignored ids are tested first, so no process lookup is done for them.
                     if (!m_ignoreProcessesId.Contains(networkInformation.ProcessId))
                     {
@@ -459,8 +462,7 @@ namespace CYROTO.Services.EventTraceWindows
                         {
                             if (!m_processesById.ContainsKey(networkInformation.ProcessId))
                             {
-                                // The add happens without m_lockObject, while the background scan
-                                // may add to the same dictionaries at the same time.
+                                // The add happens without m_lockObject, after the background scan.
                                 m_processesById.Add(networkInformation.ProcessId, Process.GetProcessById((int)networkInformation.ProcessId));
                             }
 
