@@ -29,6 +29,8 @@ namespace BelneVo.Service.Tests
                 {
                     var monitor = new BelneVoAskForMonitorGameRequestPkt(new[] { "sleep.exe" });
                     Assert.Equal(ResultCode.Success, CYROTOPacket.GetResultCode(ServiceControllerTests.Send(pipe, monitor.GetBytes())));
+                    Assert.Equal(ResultCode.Success, CYROTOPacket.GetResultCode(ServiceControllerTests.Send(pipe, new BelneVoAskForStopMonitorRequestPkt().GetBytes())));
+                    Assert.Equal(ResultCode.Success, CYROTOPacket.GetResultCode(ServiceControllerTests.Send(pipe, monitor.GetBytes())));
                     File.AppendAllText(eventsFile, string.Format("10 {0} 1.2.3.4 80 5\n", game.Id));
                     int records = 0;
                     for (int i = 0; i < 100 && records == 0; i++)

@@ -1120,12 +1120,13 @@ namespace BelneVo.Service.InteractService
                 m_eventTraceHelper.EventTraceEventReceivedAndLoaded -= m_eventTraceEventReceivedAndLoadedDel;
                 m_eventTraceEventReceivedAndLoadedDel = null;
 
-                if (m_eventTraceHelper.IsRunning)
+                // Stopped until its thread has ended, even while it is still starting and resets the stop,
+                // and only then disposed: the trace callback runs until that thread has closed the trace.
+                do
                 {
                     m_eventTraceHelper.Stop();
-                    // The trace callback runs until the trace thread ends, so the helper is disposed after it.
-                    m_eventTraceThread.Join();
                 }
+                while (!m_eventTraceThread.Join(100));
 
                 m_eventTraceHelper.Dispose();
                 m_eventTraceHelper = null;

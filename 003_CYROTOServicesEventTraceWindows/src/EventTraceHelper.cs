@@ -109,6 +109,8 @@ namespace CYROTO.Services.EventTraceWindows
         /// </summary>
         public void Dispose()
         {
+            // The background scan of Start uses the fields nulled here.
+            m_waitForUpdateProcess.WaitOne();
             m_ignoreProcessesName.Clear();
             m_ignoreProcessesName = null;
             m_ignoreProcessesId.Clear();
