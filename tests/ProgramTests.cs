@@ -10,21 +10,27 @@ namespace BelneVo.Service.Tests
 {
     public class ProgramTests
     {
-        [Fact]
-        public void Host_ServesItsPipeAndStopsCleanlyOnALineWhileMonitoring()
+        private static Process StartHost(string pipeName)
         {
-            string eventsFile = EventTraceHelperTests.NewEventsFile();
             string hostPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BelneVo.Service.InteractService.exe");
-            var startInfo = new ProcessStartInfo("mono", string.Format("\"{0}\" BelneVoProgramTestPipe", hostPath))
+            var startInfo = new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", hostPath, pipeName))
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true
             };
+            Process host = Process.Start(startInfo);
+            host.BeginOutputReadLine();
+            return host;
+        }
+
+        [Fact]
+        public void Host_ServesItsPipeAndStopsCleanlyOnALineWhileMonitoring()
+        {
+            string eventsFile = EventTraceHelperTests.NewEventsFile();
             using (var game = Process.Start("sleep", "30"))
-            using (var host = Process.Start(startInfo))
+            using (var host = StartHost("BelneVoProgramTestPipe"))
             {
-                host.BeginOutputReadLine();
                 using (var pipe = ServiceControllerTests.Connect("BelneVoProgramTestPipe"))
                 {
                     var monitor = new BelneVoAskForMonitorGameRequestPkt(new[] { "sleep.exe" });
@@ -47,6 +53,23 @@ namespace BelneVo.Service.Tests
                 game.Kill();
             }
             File.Delete(eventsFile);
+        }
+
+        [Fact]
+        public void Host_StopsCleanlyRightAfterItsFirstMonitorReply()
+        {
+            using (var host = StartHost("BelneVoProgramQuickStopPipe"))
+            {
+                using (var pipe = ServiceControllerTests.Connect("BelneVoProgramQuickStopPipe"))
+                {
+                    var monitor = new BelneVoAskForMonitorGameRequestPkt(new[] { "game.exe" });
+                    Assert.Equal(ResultCode.Success, CYROTOPacket.GetResultCode(ServiceControllerTests.Send(pipe, monitor.GetBytes())));
+                    host.StandardInput.WriteLine();
+                }
+
+                Assert.True(host.WaitForExit(10000));
+                Assert.Equal(0, host.ExitCode);
+            }
         }
     }
 }

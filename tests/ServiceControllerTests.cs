@@ -65,6 +65,7 @@ namespace BelneVo.Service.Tests
                 Assert.Equal(ResultCode.Success, CYROTOPacket.GetResultCode(Send(pipe, new BelneVoConnectRequestPkt().GetBytes())));
                 var monitor = new BelneVoAskForMonitorGameRequestPkt(new[] { "game.exe", ownProcess.ProcessName + ".exe" });
                 Assert.Equal(ResultCode.Success, CYROTOPacket.GetResultCode(Send(pipe, monitor.GetBytes())));
+                Assert.Equal(ResultCode.Success, CYROTOPacket.GetResultCode(Send(pipe, monitor.GetBytes())));
 
                 File.AppendAllText(m_eventsFile, string.Format(
                     "10 {0} 93.184.216.34 443 1200\n11 {0} 93.184.216.34 443 800\n42 {0} 8.8.8.8 53 60\n43 {0} 8.8.8.8 53 90\n" +

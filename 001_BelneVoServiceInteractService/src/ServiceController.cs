@@ -257,13 +257,7 @@ namespace BelneVo.Service.InteractService
                 m_acceptingNewConnection.Set();
 
 
-                if (null != m_eventTraceHelper)
-                {
-                    if (m_eventTraceHelper.IsRunning)
-                    {
-                        m_eventTraceHelper.Stop();
-                    }
-                }
+                this.StopEventTraceHelper();
 
 
                 // Stop main server thread.
@@ -1098,7 +1092,7 @@ namespace BelneVo.Service.InteractService
                     = new EventTraceEventReceivedAndLoadedDel(EventTraceEventReceivedAndLoaded);
             }
 
-            if (!m_eventTraceHelper.IsRunning)
+            if (m_eventTraceThread == null || !m_eventTraceThread.IsAlive)
             {
                 m_eventTraceThread = new Thread(delegate()
                 {

@@ -5,7 +5,7 @@
  * lines of the file named by ETW_EVENTS_FILE, one a line:
  *   <event id> <pid> <remote IPv4> <remote port> <size>
  * delivered as kernel network provider events whose properties are PID, size,
- * daddr and dport. Structure layouts follow shared/etw-layouts.md.
+ * daddr and dport.
  */
 #include <arpa/inet.h>
 #include <pthread.h>
