@@ -71,5 +71,18 @@ namespace BelneVo.Service.Tests
                 Assert.Equal(0, host.ExitCode);
             }
         }
+
+        [Fact]
+        public void Host_StopsCleanlyRightAfterAClientConnects()
+        {
+            using (var host = StartHost("BelneVoProgramConnectStopPipe"))
+            {
+                ServiceControllerTests.Connect("BelneVoProgramConnectStopPipe").Dispose();
+                host.StandardInput.WriteLine();
+
+                Assert.True(host.WaitForExit(10000));
+                Assert.Equal(0, host.ExitCode);
+            }
+        }
     }
 }

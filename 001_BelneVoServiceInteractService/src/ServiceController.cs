@@ -128,9 +128,7 @@ namespace BelneVo.Service.InteractService
                 }
 
                 m_allServerPipes.Clear();
-                m_allServerPipes = null;
             }
-            m_serverPipeListLockObj = null;
 
 
             if (null != m_mainServerThread)
@@ -350,7 +348,8 @@ namespace BelneVo.Service.InteractService
                     m_allServerPipes.Remove(aServer);
                 }
 
-                aServer.Disconnect();
+                if (aServer.IsConnected)
+                    aServer.Disconnect();
                 aServer.Close();
                 aServer.Dispose();
                 aServer = null;
