@@ -64,7 +64,12 @@ namespace BelneVo.Service.Tests
             {
                 Assert.Equal(ResultCode.Success, CYROTOPacket.GetResultCode(Send(pipe, new BelneVoConnectRequestPkt().GetBytes())));
                 var monitor = new BelneVoAskForMonitorGameRequestPkt(new[] { "game.exe", ownProcess.ProcessName + ".exe" });
-                Assert.Equal(ResultCode.Success, CYROTOPacket.GetResultCode(Send(pipe, monitor.GetBytes())));
+                // The first monitor request arrives in two chunks.
+                byte[] monitorBytes = monitor.GetBytes();
+                pipe.Write(monitorBytes, 0, 5);
+                pipe.Flush();
+                Thread.Sleep(200);
+                Assert.Equal(ResultCode.Success, CYROTOPacket.GetResultCode(Send(pipe, monitorBytes.Skip(5).ToArray())));
                 Assert.Equal(ResultCode.Success, CYROTOPacket.GetResultCode(Send(pipe, monitor.GetBytes())));
 
                 File.AppendAllText(m_eventsFile, string.Format(
@@ -107,6 +112,24 @@ namespace BelneVo.Service.Tests
 
                 var ping = new CYROTOPacket(PacketType.Request, CommandId.DataPing);
                 Assert.Equal(ResultCode.InvalidCommandId, CYROTOPacket.GetResultCode(Send(pipe, ping.GetBytes())));
+            }
+        }
+
+        [Fact]
+        public void Client_KeepsItsPipeWhileMoreThanTheMaximumOfOthersComeAndGo()
+        {
+            using (var pipe = Connect(m_pipeName))
+            {
+                for (int i = 0; i < 260; i++)
+                {
+                    using (var other = Connect(m_pipeName))
+                    {
+                        Assert.Equal(ResultCode.Success, CYROTOPacket.GetResultCode(Send(other, new BelneVoConnectRequestPkt().GetBytes())));
+                        Assert.Equal(ResultCode.Success, CYROTOPacket.GetResultCode(Send(other, new BelneVoDisconnectRequestPkt().GetBytes())));
+                    }
+                }
+
+                Assert.Equal(ResultCode.Success, CYROTOPacket.GetResultCode(Send(pipe, new BelneVoConnectRequestPkt().GetBytes())));
             }
         }
 

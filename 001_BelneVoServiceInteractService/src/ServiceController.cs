@@ -67,8 +67,11 @@ namespace BelneVo.Service.InteractService
                                                                          PipeAccessRights.WriteAttributes |
                                                                          PipeAccessRights.ReadExtendedAttributes |
                                                                          PipeAccessRights.WriteExtendedAttributes |
-                                                                         PipeAccessRights.CreateNewInstance |
                                                                          PipeAccessRights.ReadPermissions,
+                                                                    AccessControlType.Allow));
+                // Only administrators, LocalSystem among them, create further instances of the service pipe.
+                m_servicePipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
+                                                                    PipeAccessRights.FullControl,
                                                                     AccessControlType.Allow));
 
 
@@ -133,7 +136,8 @@ namespace BelneVo.Service.InteractService
 
             if (null != m_mainServerThread)
             {
-                m_mainServerThread.Join();
+                if (m_mainServerThread.IsAlive)
+                    m_mainServerThread.Join();
                 m_mainServerThread = null;
             }
 
@@ -269,8 +273,8 @@ namespace BelneVo.Service.InteractService
                             if (aServer.IsConnected)
                             {
                                 aServer.Disconnect();
-                                aServer.Close();
                             }
+                            aServer.Close();
                         }
                         catch
                         { }
@@ -322,8 +326,6 @@ namespace BelneVo.Service.InteractService
                 if (aServer != null)
                 {
                     DisconnectAServerStream(aServer);
-
-                    Interlocked.Decrement(ref this.m_serverConnectedCount);
                 }
             }
         }
@@ -345,7 +347,8 @@ namespace BelneVo.Service.InteractService
             {
                 lock (m_serverPipeListLockObj)
                 {
-                    m_allServerPipes.Remove(aServer);
+                    if (m_allServerPipes.Remove(aServer))
+                        Interlocked.Decrement(ref this.m_serverConnectedCount);
                 }
 
                 if (aServer.IsConnected)
@@ -465,9 +468,10 @@ namespace BelneVo.Service.InteractService
                     if (aStateObj.EndReadReturnValue > 0)
                     {
                         this.UpdateServerStreamActivityTime(aStateObj.ServerStream);
-                        // Get the chunk received
-                        Byte[] bytesArray = new Byte[aStateObj.EndReadReturnValue];
-                        Array.Copy(aStateObj.BufferData, 0, bytesArray, 0, aStateObj.EndReadReturnValue);
+                        // Get the chunk received, after the earlier chunks of the same request
+                        aStateObj.ReceivedLength += aStateObj.EndReadReturnValue;
+                        Byte[] bytesArray = new Byte[aStateObj.ReceivedLength];
+                        Array.Copy(aStateObj.BufferData, 0, bytesArray, 0, aStateObj.ReceivedLength);
                         if (bytesArray[bytesArray.Length - 1] == 2)
                         {
                             Array.Copy(aStateObj.BufferData, 0, bytesArray, 0, aStateObj.EndReadReturnValue);
@@ -493,7 +497,7 @@ namespace BelneVo.Service.InteractService
                         else
                         {
                             // This write has not sent data totally, request remaining data.
-                            aStateObj.ServerStream.BeginRead(aStateObj.BufferData, aStateObj.EndReadReturnValue, aStateObj.BufferData.Length, this.ServiceReceivedRequestCallback, aStateObj);
+                            aStateObj.ServerStream.BeginRead(aStateObj.BufferData, aStateObj.ReceivedLength, aStateObj.BufferData.Length - aStateObj.ReceivedLength, this.ServiceReceivedRequestCallback, aStateObj);
                         }
                     }
                 }
@@ -783,12 +787,12 @@ namespace BelneVo.Service.InteractService
                 connectPack.Parse(bytesArray);
 
                 // Clear out a list of process need to be monitor.
-                lock (m_processNameToMonitor)
+                lock (m_processNamesListLockObj)
                 {
                     m_processNameToMonitor.Clear();
                 }
 
-                lock (m_processSavedInformation)
+                lock (m_networkInformationLockObj)
                 {
                     m_processSavedInformation.Clear();
                 }
@@ -822,7 +826,7 @@ namespace BelneVo.Service.InteractService
                 }
 
                 // Add the process that need to be monitor.
-                lock (m_processNameToMonitor)
+                lock (m_processNamesListLockObj)
                 {
                     if (m_processNameToMonitor.Count > 0)
                     {

@@ -22,15 +22,21 @@ namespace BelneVo.Service.PacketBase
 
         public int EndReadReturnValue { get; set; }
 
+        /// <summary>
+        /// Bytes of BufferData received so far for the request being read.
+        /// </summary>
+        public int ReceivedLength { get; set; }
+
         public NamedPipeServerStream ServerStream { get; set; }
 
         /// <summary>
         /// Zeroes the buffer in place so leftover bytes from a longer read are not taken as part of
-        /// the next one.
+        /// the next one, and starts the next request at its start.
         /// </summary>
         public void ResetBuffer()
         {
             Array.Clear(BufferData, 0, BufferData.Length);
+            ReceivedLength = 0;
         }
     }
 }
