@@ -29,7 +29,8 @@ namespace BelneVo.Service.Tests
             var received = new List<NetworkInformation>();
             var helper = new EventTraceHelper();
             helper.EventTraceEventReceivedAndLoaded += eventArgs => { lock (received) received.Add(eventArgs.NetworkConnectionInformation); };
-            var traceThread = new Thread(() => helper.Start());
+            bool started = false;
+            var traceThread = new Thread(() => started = helper.Start());
             traceThread.Start();
 
             File.AppendAllText(eventsFile, string.Format("10 {0} 1.2.3.4 443 100\n11 {0} 1.2.3.4 443 40\n", ownProcess.Id));
@@ -41,6 +42,7 @@ namespace BelneVo.Service.Tests
             helper.Stop();
 
             Assert.True(traceThread.Join(10000));
+            Assert.True(started);
             Assert.Equal(2, received.Count);
             Assert.Equal(ownProcess.ProcessName, received[0].ProcessName);
             var connection = Assert.Single(connections);
@@ -50,6 +52,14 @@ namespace BelneVo.Service.Tests
             Assert.Equal(100u, connection.BytesSent);
             Assert.Equal(40u, connection.BytesReceived);
             File.Delete(eventsFile);
+        }
+
+        [Fact]
+        public void Dispose_ReturnsForAHelperThatNeverStarted()
+        {
+            var dispose = new Thread(() => new EventTraceHelper().Dispose()) { IsBackground = true };
+            dispose.Start();
+            Assert.True(dispose.Join(5000));
         }
 
         [Fact]

@@ -57,7 +57,7 @@ namespace CYROTO.Services.EventTraceWindows
         public static extern int StopTrace(UInt64 traceHandle, [In][MarshalAs(UnmanagedType.LPWStr)] string instanceName, [In] ref EventTraceProperties properties);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-        public static extern uint EnableTraceEx2([In] ulong traceHandle, [In] ref NativeGuid providerGuid, [In] ulong controlCode, [In] byte level, long matchAnyKeyword, long matchAllKeyword, ulong timeout, IntPtr pEnableParameters);
+        public static extern uint EnableTraceEx2([In] ulong traceHandle, [In] ref NativeGuid providerGuid, [In] uint controlCode, [In] byte level, long matchAnyKeyword, long matchAllKeyword, uint timeout, IntPtr pEnableParameters);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall, SetLastError = true)]
         public static extern ulong OpenTrace([In] ref EventTraceLogFile eventTraceLogfile);

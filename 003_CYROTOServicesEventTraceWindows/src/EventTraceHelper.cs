@@ -38,6 +38,10 @@ namespace CYROTO.Services.EventTraceWindows
         /// </summary>
         private EventWaitHandle m_waitForStop;
         private EventWaitHandle m_waitForUpdateProcess;
+        /// <summary>
+        /// The callback that OpenTrace is given, kept referenced while the trace is processed.
+        /// </summary>
+        private EventRecordCallback m_eventRecordCallback;
         private Object m_lockObject;
         private bool m_isRunning;
         private Dictionary<uint, Process> m_processesById;
@@ -80,7 +84,7 @@ namespace CYROTO.Services.EventTraceWindows
             // The caches are only filled in the background after Start has queued the work, so
             // they are empty right after construction.
             m_waitForStop = new EventWaitHandle(false, EventResetMode.ManualReset);
-            m_waitForUpdateProcess = new EventWaitHandle(false, EventResetMode.ManualReset);
+            m_waitForUpdateProcess = new EventWaitHandle(true, EventResetMode.ManualReset);
             // Names are compared by exact match in the callback but case-insensitively during the
             // process scan. That is why each name appears both with and without its extension.
             m_procCons = new ProcessConnectionList(true);         
@@ -128,7 +132,9 @@ namespace CYROTO.Services.EventTraceWindows
 
             m_procCons.Dispose();
 
+            m_waitForStop.Close();
             m_waitForStop = null;
+            m_waitForUpdateProcess.Close();
             m_waitForUpdateProcess = null;
             m_lockObject = null;
         }
@@ -158,9 +164,8 @@ namespace CYROTO.Services.EventTraceWindows
                     SendMessage("Start. Initialize event trace.");
                     // Event trace window
                     EventTraceProperties KernelProperties = new EventTraceProperties();
-                    // This counts characters and not bytes, so the extra space after the structure
-                    // is smaller than the UTF-16 name needs.
-                    var LoggerNameSize = "BelneVo Trace Session".Length;
+                    // The buffer size counts the UTF-16 logger name and its terminator after the structure.
+                    var LoggerNameSize = ("BelneVo Trace Session".Length + 1) * sizeof(char);
                     var BufferSize = Marshal.SizeOf(KernelProperties) + LoggerNameSize;
 
                     SendMessage("Start. Prepare buffer size:{0}. Logger name length:{1}.", BufferSize, LoggerNameSize);
@@ -244,14 +249,17 @@ namespace CYROTO.Services.EventTraceWindows
                         SendMessage("Start. EnableTraceEx2. Status:{0}.", status);
 
                         if (status != 0)
+                        {
+                            ETWNativeMethods.ControlTrace(traceHandle, ETWNativeMethods.BELNEVO_LOGGER_NAME, ref KernelProperties, ETWNativeMethods.EVENT_TRACE_CONTROL_STOP);
                             return false;
+                        }
 
                         isTraceEnabled = true;
 
                         var logFile = new EventTraceLogFile();
                         logFile.LoggerName = ETWNativeMethods.BELNEVO_LOGGER_NAME;
                         logFile.LogFileMode = (uint)ProcessTraceMode.RealTime | (uint)ProcessTraceMode.EventRecord;
-                        logFile.EventRecordCallback = EventTraceCallback;
+                        logFile.EventRecordCallback = m_eventRecordCallback = EventTraceCallback;
 
                         var handle = ETWNativeMethods.OpenTrace(ref logFile);
 
@@ -260,6 +268,7 @@ namespace CYROTO.Services.EventTraceWindows
                         if (handle == ETWNativeMethods.INVALID_TRACE_HANDLE)
                         {
                             SendMessage("Start. OpenTrace error:{0}.", handle);
+                            ETWNativeMethods.ControlTrace(traceHandle, ETWNativeMethods.BELNEVO_LOGGER_NAME, ref KernelProperties, ETWNativeMethods.EVENT_TRACE_CONTROL_STOP);
                             return false;
                         }
 
@@ -288,6 +297,7 @@ namespace CYROTO.Services.EventTraceWindows
                         // Teardown starts only after Stop. Closing the handles then makes
                         // ProcessTrace return on the pool thread.
                         WaitHandle.WaitAny(new WaitHandle[] { m_waitForStop });
+                        result = true;
 
                         if (isTraceEnabled)
                         {
@@ -319,6 +329,7 @@ namespace CYROTO.Services.EventTraceWindows
                     catch (Exception exp)
                     {
                         SendMessage("Start. exception in start tracing:{0}.", exp);
+                        ETWNativeMethods.ControlTrace(traceHandle, ETWNativeMethods.BELNEVO_LOGGER_NAME, ref KernelProperties, ETWNativeMethods.EVENT_TRACE_CONTROL_STOP);
                     }
                 }
                 catch (Exception ex)
@@ -544,10 +555,9 @@ namespace CYROTO.Services.EventTraceWindows
         /// </summary>
         private void UpdateProcessesList()
         {
+            m_waitForUpdateProcess.Reset();
             ThreadPool.QueueUserWorkItem((o) =>
             {
-                m_waitForUpdateProcess.Reset();
-
                 foreach (var process in Process.GetProcesses())
                 {
                     try
