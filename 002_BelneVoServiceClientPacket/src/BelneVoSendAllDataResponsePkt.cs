@@ -36,13 +36,13 @@ namespace BelneVo.Service.Client.Packet
 
              // Each record is a fixed 16 bytes, so record i starts at 2 + 16 * i.
              for (int i = 0; i < count; i++) {
-                 byte[ ] buf = new byte[16];
+                 byte[ ] buf = new byte[BelneVoTargetData.GAME_SERVER_IP_DATA_SIZE];
                  // Copying throws if Body holds fewer than 2 + 16 * count bytes.
-                 Array.Copy(Body, startPos, buf, 0, 16);
-                 BelneVoTargetData fy = new BelneVoTargetData();
-                 fy.Parse(buf);
-                 startPos += 16;
-                 PacketList.Add(fy);
+                 Array.Copy(Body, startPos, buf, 0, BelneVoTargetData.GAME_SERVER_IP_DATA_SIZE);
+                 BelneVoTargetData targetData = new BelneVoTargetData();
+                 targetData.Parse(buf);
+                 startPos += BelneVoTargetData.GAME_SERVER_IP_DATA_SIZE;
+                 PacketList.Add(targetData);
              }
          }
 
@@ -50,13 +50,13 @@ namespace BelneVo.Service.Client.Packet
          {
              // A null list is encoded as a count of 0, giving a 2-byte body.
              ushort size = (ushort)(PacketList == null ? 0 : PacketList.Count);
-             Body = new byte[2 + 16 * size];
+             Body = new byte[2 + BelneVoTargetData.GAME_SERVER_IP_DATA_SIZE * size];
              int index = 0;
              Array.Copy(BitConverter.GetBytes(size), 0, Body, index, 2);
              index += 2;
              for (int i = 0; i < size; i++) {
-                 Array.Copy(PacketList[i].GetBytes(), 0, Body, index, 16);
-                 index+=16;
+                 Array.Copy(PacketList[i].GetBytes(), 0, Body, index, BelneVoTargetData.GAME_SERVER_IP_DATA_SIZE);
+                 index+=BelneVoTargetData.GAME_SERVER_IP_DATA_SIZE;
              }
              return base.GetBytes();
          }
@@ -95,14 +95,11 @@ namespace BelneVo.Service.Client.Packet
 
         public BelneVoTargetData() : this(0, 0, false, false, 0, 0) { }
 
-        /// <summary>
-        /// The fourth argument is stored in IsClosed, so true means the connection is closed.
-        /// </summary>
-        public BelneVoTargetData(ushort port, uint targetIp, bool protocol, bool isOpen, uint bytesSent, uint bytesReceived) {
+        public BelneVoTargetData(ushort port, uint targetIp, bool isUDP, bool isClosed, uint bytesSent, uint bytesReceived) {
             Port = port;
             TargetIp = targetIp;
-            IsUDP = protocol;
-            IsClosed = isOpen;
+            IsUDP = isUDP;
+            IsClosed = isClosed;
             BytesSent=bytesSent;
             BytesReceived = bytesReceived;
         }

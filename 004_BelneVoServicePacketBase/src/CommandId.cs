@@ -21,7 +21,7 @@ namespace BelneVo.Service.PacketBase
         ClientLoginRequest = 8,
         ApplicationLoginRequest = 9,
 
-        ServiceLogutRequest = 10,
+        ServiceLogoutRequest = 10,
         ClientLogoutRequest = 11,
         ApplicationLogoutRequest = 12,
 

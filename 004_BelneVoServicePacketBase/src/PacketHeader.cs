@@ -74,7 +74,7 @@ namespace BelneVo.Service.PacketBase
         /// Field order and widths here must stay in step with Parse and the INDEX_ constants.
         /// </summary>
         public byte[] GetBytes() {
-            byte[] arrayOfBytes = new byte[16];
+            byte[] arrayOfBytes = new byte[PacketConstants.PACKAGE_LENGTH_HEADER];
 
             int index = 0;
             arrayOfBytes[index++] = PacketConstants.PACKAGE_CONST_HEAD;
