@@ -49,7 +49,7 @@ namespace BelneVo.Service.InteractService
                 MessageReceived(this, new MessageReceivedEventArgs(message));
         }
 
-        #region Consruction and destruction
+        #region Construction and destruction
         public ServiceController(String serviceServerPipeName)
         {
             try
@@ -330,7 +330,7 @@ namespace BelneVo.Service.InteractService
             }
         }
 
-        private void UpdateServerStreamActivityTime(System.IO.Pipes.NamedPipeServerStream aServer)
+        private void UpdateServerStreamActivityTime(NamedPipeServerStream aServer)
         {
             lock (m_serverPipeListLockObj)
             {
@@ -355,7 +355,6 @@ namespace BelneVo.Service.InteractService
                     aServer.Disconnect();
                 aServer.Close();
                 aServer.Dispose();
-                aServer = null;
             }
         }
 
@@ -381,8 +380,8 @@ namespace BelneVo.Service.InteractService
                                                                               MAXIMUM_SERVICE_SERVED,
                                                                               PipeTransmissionMode.Byte,
                                                                               PipeOptions.Asynchronous,
-                                                                              1024,
-                                                                              1024,
+                                                                              PacketConstants.PACKAGE_DEFAULT_BUFFER_SIZE,
+                                                                              PacketConstants.PACKAGE_DEFAULT_BUFFER_SIZE,
                                                                               Environment.OSVersion.Platform == PlatformID.Win32NT ? m_servicePipeSecurity : null);
                     lock (m_serverPipeListLockObj)
                     {
@@ -472,9 +471,8 @@ namespace BelneVo.Service.InteractService
                         aStateObj.ReceivedLength += aStateObj.EndReadReturnValue;
                         Byte[] bytesArray = new Byte[aStateObj.ReceivedLength];
                         Array.Copy(aStateObj.BufferData, 0, bytesArray, 0, aStateObj.ReceivedLength);
-                        if (bytesArray[bytesArray.Length - 1] == 2)
+                        if (bytesArray[bytesArray.Length - 1] == PacketConstants.PACKAGE_CONST_TAIL)
                         {
-                            Array.Copy(aStateObj.BufferData, 0, bytesArray, 0, aStateObj.EndReadReturnValue);
                             CYROTOPacket requestPacket = ProcessReceivedRequestPacket(bytesArray);
                             aStateObj.Packet = requestPacket;
 
@@ -659,7 +657,7 @@ namespace BelneVo.Service.InteractService
                     int bodyLength = CYROTOPacket.GetBodyLength(bytesArray);
                     int sequence = CYROTOPacket.GetPacketSequence(bytesArray);
 
-                    if (bytesArray.Length - (16 + 1) != bodyLength)
+                    if (bytesArray.Length - (PacketConstants.PACKAGE_LENGTH_HEADER + 1) != bodyLength)
                     {
                         returnPacket = GenerateErrorResponse(ResultCode.InvalidPacketData);
                         WriteLog("ProcessReceivedRequestPacket. Invalid package length(Total:{0}, Body:{1})", bytesArray.Length, bodyLength);
@@ -760,11 +758,11 @@ namespace BelneVo.Service.InteractService
             CYROTOPacket returnPacket = null;
             try
             {
-                BelneVoDisconnectRequestPkt connectPack = new BelneVoDisconnectRequestPkt();
-                connectPack.Parse(bytesArray);
+                BelneVoDisconnectRequestPkt disconnectPack = new BelneVoDisconnectRequestPkt();
+                disconnectPack.Parse(bytesArray);
 
                 m_isBelneVoConnected = false;
-                returnPacket = GenerateResponse(connectPack, ResultCode.Success);
+                returnPacket = GenerateResponse(disconnectPack, ResultCode.Success);
             }
             catch (Exception ex)
             {
@@ -783,8 +781,8 @@ namespace BelneVo.Service.InteractService
             {
                 this.StopEventTraceHelper();
 
-                BelneVoAskForStopMonitorRequestPkt connectPack = new BelneVoAskForStopMonitorRequestPkt();
-                connectPack.Parse(bytesArray);
+                BelneVoAskForStopMonitorRequestPkt stopMonitorPack = new BelneVoAskForStopMonitorRequestPkt();
+                stopMonitorPack.Parse(bytesArray);
 
                 // Clear out a list of process need to be monitor.
                 lock (m_processNamesListLockObj)
@@ -797,7 +795,7 @@ namespace BelneVo.Service.InteractService
                     m_processSavedInformation.Clear();
                 }
 
-                returnPacket = GenerateResponse(connectPack, ResultCode.Success);
+                returnPacket = GenerateResponse(stopMonitorPack, ResultCode.Success);
             }
             catch (Exception ex)
             {
@@ -817,8 +815,8 @@ namespace BelneVo.Service.InteractService
                 // Event trace helper start.
                 this.StartEventTraceHelper();
 
-                BelneVoAskForMonitorGameRequestPkt connectPack = new BelneVoAskForMonitorGameRequestPkt();
-                connectPack.Parse(bytesArray);
+                BelneVoAskForMonitorGameRequestPkt monitorPack = new BelneVoAskForMonitorGameRequestPkt();
+                monitorPack.Parse(bytesArray);
 
                 if(m_isBelneVoConnected == false)
                 {
@@ -833,7 +831,7 @@ namespace BelneVo.Service.InteractService
                         m_processNameToMonitor.Clear();
                     }
 
-                    foreach (String processName in connectPack.ProcessName)
+                    foreach (String processName in monitorPack.ProcessName)
                     {
                         m_processNameToMonitor.Add(processName);
                         if (processName.Contains(".exe"))
@@ -847,7 +845,7 @@ namespace BelneVo.Service.InteractService
                     }
                 }
 
-                returnPacket = GenerateResponse(connectPack, ResultCode.Success);
+                returnPacket = GenerateResponse(monitorPack, ResultCode.Success);
             }
             catch (Exception ex)
             {
@@ -973,7 +971,7 @@ namespace BelneVo.Service.InteractService
         {
         }
         #endregion
-        #region Splits of miscellaneous code
+        #region Miscellaneous
         private void WriteLog(String message)
         {
             InvokeMessageReceived(message);
@@ -1152,8 +1150,6 @@ namespace BelneVo.Service.InteractService
                     stateObj.ClientStream.Dispose();
                     stateObj.ClientStream = null;
                 }
-
-                stateObj = null;
             }
         }
         #endregion
