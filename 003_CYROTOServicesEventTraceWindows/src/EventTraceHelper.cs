@@ -46,7 +46,7 @@ namespace CYROTO.Services.EventTraceWindows
         private bool m_isRunning;
         private Dictionary<uint, Process> m_processesById;
         private Dictionary<string, uint> m_processIdByName;
-        private ProcessConnectionList m_procCons;
+        private ProcessConnectionList m_processConnections;
 
         public event EventTraceEventReceivedAndLoadedDel EventTraceEventReceivedAndLoaded;
         public event EventTraceMessageReceivedDel EventTraceMessageReceived;
@@ -70,7 +70,7 @@ namespace CYROTO.Services.EventTraceWindows
 
         public ProcessConnectionList ProcessConnections
         {
-            get { return m_procCons; }
+            get { return m_processConnections; }
         }
         #endregion
 
@@ -79,16 +79,16 @@ namespace CYROTO.Services.EventTraceWindows
         {
             m_ignoreProcessesName = new List<string>();           
             m_ignoreProcessesId = new List<uint>();
-            m_processesById = new Dictionary<uint, Process>();
-            m_lockObject = new object();
             // The caches are only filled in the background after Start has queued the work, so
             // they are empty right after construction.
+            m_processesById = new Dictionary<uint, Process>();
+            m_lockObject = new object();
             m_waitForStop = new EventWaitHandle(false, EventResetMode.ManualReset);
             m_waitForUpdateProcess = new EventWaitHandle(true, EventResetMode.ManualReset);
+            m_processConnections = new ProcessConnectionList(true);         
+
             // Names are compared by exact match in the callback but case-insensitively during the
             // process scan. That is why each name appears both with and without its extension.
-            m_procCons = new ProcessConnectionList(true);         
-
             string[] ignoreProcessNames = new string[] {"gzserv", "gzserv.exe", "system", "settingsynchost", "settingsynchost.exe",
                 "explorer", "explorer.exe", "livecomm", "livecomm.exe", "update", "update.exe",
                 "netsession_win", "netsession_win.exe", "GWXUX", "GWXUX.exe", "updatechecker", "updatechecker.exe",
@@ -130,7 +130,7 @@ namespace CYROTO.Services.EventTraceWindows
             m_processIdByName.Clear();
             m_processIdByName = null;
 
-            m_procCons.Dispose();
+            m_processConnections.Dispose();
 
             m_waitForStop.Close();
             m_waitForStop = null;
@@ -165,7 +165,7 @@ namespace CYROTO.Services.EventTraceWindows
                     // Event trace window
                     EventTraceProperties KernelProperties = new EventTraceProperties();
                     // The buffer size counts the UTF-16 logger name and its terminator after the structure.
-                    var LoggerNameSize = ("BelneVo Trace Session".Length + 1) * sizeof(char);
+                    var LoggerNameSize = (ETWNativeMethods.BELNEVO_LOGGER_NAME.Length + 1) * sizeof(char);
                     var BufferSize = Marshal.SizeOf(KernelProperties) + LoggerNameSize;
 
                     SendMessage("Start. Prepare buffer size:{0}. Logger name length:{1}.", BufferSize, LoggerNameSize);
@@ -175,7 +175,6 @@ namespace CYROTO.Services.EventTraceWindows
                     bool isSessionInitialized = false;
                     using (var waitSessionInitialized = new EventWaitHandle(false, EventResetMode.ManualReset))
                     {
-                        waitSessionInitialized.Reset();
                         WaitHandle[] handles = { waitSessionInitialized, m_waitForStop };
                         // On ERROR_ALREADY_EXISTS the old session is stopped and StartTrace is
                         // retried every 100 ms. The loop exits once the session starts, or when
@@ -203,7 +202,7 @@ namespace CYROTO.Services.EventTraceWindows
 
                             SendMessage("Start. TraceHandle after invoke: {0}. Status:{1}.", traceHandle, status);
 
-                            if (status != 0)
+                            if (status != ETWNativeMethods.ERROR_SUCCESS)
                             {
                                 if (status == ETWNativeMethods.ERROR_ALREADY_EXISTS)
                                 {
@@ -248,7 +247,7 @@ namespace CYROTO.Services.EventTraceWindows
 
                         SendMessage("Start. EnableTraceEx2. Status:{0}.", status);
 
-                        if (status != 0)
+                        if (status != ETWNativeMethods.ERROR_SUCCESS)
                         {
                             ETWNativeMethods.ControlTrace(traceHandle, ETWNativeMethods.BELNEVO_LOGGER_NAME, ref KernelProperties, ETWNativeMethods.EVENT_TRACE_CONTROL_STOP);
                             return false;
@@ -296,12 +295,12 @@ namespace CYROTO.Services.EventTraceWindows
 
                         // Teardown starts only after Stop. Closing the handles then makes
                         // ProcessTrace return on the pool thread.
-                        WaitHandle.WaitAny(new WaitHandle[] { m_waitForStop });
+                        m_waitForStop.WaitOne();
                         result = true;
 
                         if (isTraceEnabled)
                         {
-                            // Disable provier
+                            // Disable provider
                             status = ETWNativeMethods.EnableTraceEx2(traceHandle, ref KernelLoggerConstants.GUID_PROVIDER_ID_KERNEL_NETWORK, ETWNativeMethods.EVENT_CONTROL_CODE_DISABLE_PROVIDER, ETWNativeMethods.TRACE_LEVEL_INFORMATION, 0, 0, 0, IntPtr.Zero);
 
                             try
@@ -480,7 +479,7 @@ namespace CYROTO.Services.EventTraceWindows
                             }
 
                             // Build ProcessConnectionList out according to network information.
-                            m_procCons.AddNetworkConnection(networkInformation);
+                            m_processConnections.AddNetworkConnection(networkInformation);
 
                             if (m_waitForStop.WaitOne(0))
                             {

@@ -6,9 +6,6 @@ namespace CYROTO.Services.EventTraceWindows
     /// </summary>
     public class KernelLoggerConstants
     {
-		public KernelLoggerConstants()
-		{
-		}
         // {7DD42A49-5329-4832-8DFD-43D979153A88}
         public static NativeGuid GUID_PROVIDER_ID_KERNEL_NETWORK = new NativeGuid { Data1 = 0x7DD42A49, Data2 = 0x5329, Data3 = 0x4832, Data4 = new byte[] { 0x8D, 0xFD, 0x43, 0xD9, 0x79, 0x15, 0x3A, 0x88 } };
 
