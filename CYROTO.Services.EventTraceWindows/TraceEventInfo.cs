@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -67,7 +66,7 @@ namespace CYROTO.Services.EventTraceWindows
         public override string ToString()
         {
             // A null array prints "Null"; otherwise entries are joined with a trailing comma.
-            return string.Format("[TraceEventInfo: ProviderGuid={0}. EventGuid={1}. EventDescriptor={2}. DecodingSource={3}. ProviderNameOffset={4}. LevelNameOffset={5}. ChannelNameOffset={6}. KeywordsNameOffset={7}. TaskNameOffset={8}. OpcodeNameOffset={9}. EventMessageOffset={10}. ProviderMessageOffset={11}. BinaryXMLOffset={12}. BinaryXMLSize={13}. ActivityIDNameOffset={14}. RelatedActivityIDNameOffset={15}. PropertyCount={16}. TopLevelPropertyCount={17}. Flags={18}. EventPropertyInfoArray={19}]", this.ProviderGuid, this.EventGuid, this.EventDescriptor, this.DecodingSource, this.ProviderNameOffset, this.LevelNameOffset, this.ChannelNameOffset, this.KeywordsNameOffset, this.TaskNameOffset, this.OpcodeNameOffset, this.EventMessageOffset, this.ProviderMessageOffset, this.BinaryXMLOffset, this.BinaryXMLSize, this.ActivityIDNameOffset, this.RelatedActivityIDNameOffset, this.PropertyCount, this.TopLevelPropertyCount, this.Flags, (this.EventPropertyInfoArray != null ? ((IEnumerable<EventPropertyInfo>)this.EventPropertyInfoArray).Aggregate<EventPropertyInfo, StringBuilder>(new StringBuilder(), (StringBuilder sb, EventPropertyInfo x) => sb.Append(x).Append(',')).ToString() : "Null"));
+            return string.Format("[TraceEventInfo: ProviderGuid={0}. EventGuid={1}. EventDescriptor={2}. DecodingSource={3}. ProviderNameOffset={4}. LevelNameOffset={5}. ChannelNameOffset={6}. KeywordsNameOffset={7}. TaskNameOffset={8}. OpcodeNameOffset={9}. EventMessageOffset={10}. ProviderMessageOffset={11}. BinaryXMLOffset={12}. BinaryXMLSize={13}. ActivityIDNameOffset={14}. RelatedActivityIDNameOffset={15}. PropertyCount={16}. TopLevelPropertyCount={17}. Flags={18}. EventPropertyInfoArray={19}]", this.ProviderGuid, this.EventGuid, this.EventDescriptor, this.DecodingSource, this.ProviderNameOffset, this.LevelNameOffset, this.ChannelNameOffset, this.KeywordsNameOffset, this.TaskNameOffset, this.OpcodeNameOffset, this.EventMessageOffset, this.ProviderMessageOffset, this.BinaryXMLOffset, this.BinaryXMLSize, this.ActivityIDNameOffset, this.RelatedActivityIDNameOffset, this.PropertyCount, this.TopLevelPropertyCount, this.Flags, (this.EventPropertyInfoArray != null ? this.EventPropertyInfoArray.Aggregate(new StringBuilder(), (sb, x) => sb.Append(x).Append(',')).ToString() : "Null"));
         }
     }
 }
